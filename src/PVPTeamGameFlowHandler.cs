@@ -10,7 +10,6 @@
 using UnityEngine;
 using GameBase;
 using System.Collections;
-using Simulation.PacMan;
 using System.Collections.Generic;
 using System;
 
@@ -641,7 +640,7 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 						mCachedPlayerDatas [i].wave = winPlayers [j].wave;
 						mCachedPlayerDatas [i].waveTime = winPlayers [j].waveTime;
 					}
-					if (mCachedPlayerDatas[0].id.Equals (winPlayers [j].id)) {
+					if (i == 0 && mCachedPlayerDatas[0].id.Equals (winPlayers [j].id)) {
 						isMatchEnded = true;
 						DispatchGameFlowEvent (PvPGameFlowEvent.WinGame);
 						if (!IsNoTriggerPlayerCounting ()) {
@@ -654,7 +653,7 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 						mCachedPlayerDatas [i].wave = losePlayers [j].wave;
 						mCachedPlayerDatas [i].waveTime = losePlayers [j].waveTime;
 					}
-					if (mCachedPlayerDatas[0].id.Equals (losePlayers [j].id)) {
+					if (i == 0 && mCachedPlayerDatas[0].id.Equals (losePlayers [j].id)) {
 						isMatchEnded = true;
 						DispatchGameFlowEvent (PvPGameFlowEvent.LoseGame);
 						if (!IsNoTriggerPlayerCounting ()) {
