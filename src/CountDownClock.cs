@@ -32,14 +32,20 @@ public class CountDownClock : MonoBehaviour
 
     private IEnumerator ICount(DateTime endTime, Action<string> tick, Action timeOut)
     {
-        TimeSpan left = endTime - AsynDateTime.Instance.now;
-        while (left.TotalSeconds > 0)
+        double left = SecondsLeft(endTime);
+        while (left > 0)
         {
-            if (tick != null) tick(TimeSpan.FromSeconds(Math.Ceiling(left.TotalSeconds)).ToString(@"hh\:mm\:ss"));
+            if (tick != null) tick(TimeSpan.FromSeconds(left).ToString(@"hh\:mm\:ss"));
             yield return new WaitForSeconds(1);
-            left = endTime - AsynDateTime.Instance.now;
+            left = SecondsLeft(endTime);
         }
         counting = null;
         if (timeOut != null) timeOut();
+    }
+
+    /// <summary>Whole seconds to the deadline, rounded so that a frame's lateness adds no tick.</summary>
+    private static double SecondsLeft(DateTime endTime)
+    {
+        return Math.Round((endTime - AsynDateTime.Instance.now).TotalSeconds);
     }
 }
