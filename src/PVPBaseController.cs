@@ -257,8 +257,8 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
     {
         startPlayTime = 0;
         // Room property "k" equal to 1 means the match already started, for example when the other
-        // player loaded first and started without us; then a negative bet event and
-        // StartGameFailed are dispatched instead of joining.
+        // player loaded first and started without us; then the bet deducted at the end of the
+        // preview is refunded and StartGameFailed is dispatched instead of joining.
         if (!IsGameStarted())
         {
             isWaitingLoadingGamePlay = false;
@@ -270,7 +270,7 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
         }
         else
         {
-            DispatchBetEvent(false);
+            DispatchBetEvent(true);
             DispatchGameFlowEvent(PvPGameFlowEvent.StartGameFailed);
         }
     }
@@ -396,8 +396,8 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
         isWaitingJoinRoomWithCode = false;
     }
     /// <summary>
-    /// Stops every pending timer first so no load, replay or countdown callback fires after
-    /// leaving.
+    /// Stops every pending timer first so no load, replay, countdown or end-match callback fires
+    /// after leaving.
     /// </summary>
     public void OnLeftRoom()
     {
@@ -405,6 +405,7 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
         CheckStopCorountine(ref mWaitLoadingTimeOut);
         CheckStopCorountine(ref mWaitReplayTimeOut);
         CheckStopCorountine(ref mICountDown);
+        if (countdownEndMatchClock != null) countdownEndMatchClock.StopCount();
 
         if (isReturnFromBackgroundThread)
         {
@@ -466,7 +467,8 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
     {
         // Credits the bet to the game callback only for a disconnect in the middle of a live match
         // that was not already ended, lost by death or interrupted by backgrounding; Disconnected
-        // is dispatched in every case.
+        // is dispatched in every case, and the end-match clock stops.
+        if (countdownEndMatchClock != null) countdownEndMatchClock.StopCount();
         if (isGameStarted && !isMatchEnded && !isDeath && !isReturnFromBackgroundThread)
         {
             if (gameCallback != null) gameCallback.OnSubOrAddBetEvent(mPvPGameConfig.bet, mPvPGameConfig.betType);
@@ -740,7 +742,7 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
             yield return new WaitForSeconds(1);
         }
         // The empty string clears the countdown display.
-        gameCallback.OnCountDownTickEvent(string.Empty);
+        if (gameCallback != null) gameCallback.OnCountDownTickEvent(string.Empty);
         Debug.Log("maxValue =" + maxValue);
         if (maxValue == -1)
         {

@@ -195,15 +195,15 @@ public class PVPSingleGameFlowHandler : PVPBaseController
         {
             if(gameCallback != null)
             {
-                // The search for the best opponent starts from slot 1. A null slot 1 leaves
-                // leaderData null, so no loss can be declared.
+                // The search for the best opponent starts from slot 1; null slots are skipped, and
+                // the first filled one becomes the leader to compare the rest with.
                 var player1 = this.mCachedPlayerDatas[0];
                 var leaderData = this.mCachedPlayerDatas[1];
                 for (int i = 1; i < this.mCachedPlayerDatas.Length; i++)
                 {
-                    if (this.mCachedPlayerDatas[i] != null && leaderData != null)
+                    if (this.mCachedPlayerDatas[i] != null)
                     {
-                        if (gameCallback.IsFirstHigherSecondResult(this.mCachedPlayerDatas[i], leaderData))
+                        if (leaderData == null || gameCallback.IsFirstHigherSecondResult(this.mCachedPlayerDatas[i], leaderData))
                         {
                             leaderData = this.mCachedPlayerDatas[i];
                         }

@@ -139,7 +139,7 @@ public class MatchTests
         PhotonNetwork.room.SetCustomProperties(new Hashtable { { "k", 1 } });
         m.C.FireGameEvent(PvPSyncDataCode.LoadGamePlayCompleted);
         Assert.Equal(1, m.Count(F.StartGameFailed));
-        Assert.Equal(new[] { -50, -50 }, m.R.Bets);
+        Assert.Equal(new[] { -50, 50 }, m.R.Bets);
         Assert.Equal(0, Match.Prop(PhotonNetwork.player, "d"));
     }
 
@@ -394,6 +394,18 @@ public class MatchTests
     }
 
     [Fact]
+    public void Leave_DuringAMatchStopsTheMatchClock()
+    {
+        Match m = Match.Playing<Single>(2);
+        m.C.LeaveRoom();
+        m.Frames();
+        int ticks = m.R.EndTicks.Count;
+        m.Run(300.1);
+        Assert.Equal(ticks, m.R.EndTicks.Count);
+        Assert.Equal(0, m.Count(F.WinGame) + m.Count(F.LoseGame));
+    }
+
+    [Fact]
     public void Background_PauseThenLeavingWhileLoadingRefunds()
     {
         Match m = Match.Lobby<Single>(2);
@@ -418,5 +430,8 @@ public class MatchTests
         m.Frames();
         Assert.Equal(1, m.Count(F.Disconnected));
         Assert.Equal(died ? new[] { -50 } : new[] { -50, 50 }, m.R.GameBets);
+        m.Run(300.1);
+        Assert.Equal(died ? 1 : 0, m.Count(F.LoseGame));
+        Assert.Equal(0, m.Count(F.WinGame));
     }
 }
