@@ -58,7 +58,7 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 		mCachedPlayerDatas = cachePlayers;
 		// Teams are assigned before the base update, so base code sees the regrouped array with
 		// teamId set.
-		AssignTimeId (dataIn);
+		AssignTeamId (dataIn);
 		base.UpdateAllPlayerState (dataIn);
 	}
 
@@ -66,7 +66,7 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 	/// Only acts when all four slots are filled; with fewer players the earlier teamId values are
 	/// left untouched.
 	/// </summary>
-	private void AssignTimeId(DataIn dataIn){
+	private void AssignTeamId(DataIn dataIn){
 		int highestTimePlayer = 0;
 		int lowestTimePlayer = 0;
 		int onlineCount = 0;
@@ -318,7 +318,7 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 	}
 
 	/// <summary>
-	/// An empty slot 1 also counts as a disconnected teammate, since AssignTimeId reserves slot 1
+	/// An empty slot 1 also counts as a disconnected teammate, since AssignTeamId reserves slot 1
 	/// for the teammate.
 	/// </summary>
 	private bool IsMyTeamMateDisconnected(){
@@ -391,15 +391,15 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 	/// disconnected opponent drops the count below two.
 	/// </summary>
 	private bool isOptTeamAllDefeated(){
-		bool defeatedCount = true;
+		bool allDefeated = true;
 		int teamPlayerCount = 0;
 		for (int i = 0; i < mCachedPlayerDatas.Length; i++) {
 			if (mCachedPlayerDatas [i] != null && mCachedPlayerDatas [i].teamId != mCachedPlayerDatas [0].teamId) {
-				defeatedCount = defeatedCount && mCachedPlayerDatas [i].isDefeat;
+				allDefeated = allDefeated && mCachedPlayerDatas [i].isDefeat;
 				teamPlayerCount++;
 			}
 		}
-		if (teamPlayerCount == 2 && defeatedCount) {
+		if (teamPlayerCount == 2 && allDefeated) {
 			return true;
 		}
 		return false;
@@ -445,13 +445,13 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 	/// </summary>
 	private void CheckShowWaitingMsg(){
 		if (!isMatchEnded && isDeath) {
-			bool com = false;
+			bool trailingWithoutTeammate = false;
 			if (IsMyTeamMateDisconnected () || IsMyTeamMateDefeated ()) {
 				if (GetLeaderTeamIndex () == 1) {
-					com = true;
+					trailingWithoutTeammate = true;
 				}
 			}
-			if (!com && gameCallback != null) {				
+			if (!trailingWithoutTeammate && gameCallback != null) {				
 				gameCallback.ShowMsgWaitOptPlaying (!IsMyTeamMateDefeated () && !IsMyTeamMateDisconnected ());
 			}
 		}
@@ -462,8 +462,6 @@ public class PVPTeamGameFlowHandler : PVPBaseController {
 	/// the other defeated, or both defeated, wins only if the local team leads.
 	/// </summary>
 	private void CheckWinState(){
-		bool disconnect = isOptTeamAllDisconnected ();
-		int leaderOf = GetLeaderTeamIndex ();
 		if (isOptTeamAllDisconnected ()) {
 			WinGame ();
 		} else if (isOptTeamDefeatedAndDisconnected () && GetLeaderTeamIndex () == 0) {
