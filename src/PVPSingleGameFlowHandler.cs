@@ -25,11 +25,11 @@ public class PVPSingleGameFlowHandler : PVPBaseController
         {
             if (!isMatchEnded)
             {
-                PvPPlayerData disconPD = PvPPlayerData.Parse((ExitGames.Client.Photon.Hashtable) otherPlayer.CustomProperties["g"]);
-                mDisconnectedPlayerDatas.Add(disconPD);
+                PvPPlayerData disconnectedPlayer = PvPPlayerData.Parse((ExitGames.Client.Photon.Hashtable) otherPlayer.CustomProperties["g"]);
+                mDisconnectedPlayerDatas.Add(disconnectedPlayer);
                 // If the leaver was the player running the countdown, no one is left to finish it,
                 // so the local player checks for a win straight away.
-                if (mTriggerCountdownPlayer != null && disconPD.id.Equals(mTriggerCountdownPlayer.id))
+                if (mTriggerCountdownPlayer != null && disconnectedPlayer.id.Equals(mTriggerCountdownPlayer.id))
                 {
                     if (!isDeath)
                     {
@@ -197,7 +197,7 @@ public class PVPSingleGameFlowHandler : PVPBaseController
             {
                 // The search for the best opponent starts from slot 1; null slots are skipped, and
                 // the first filled one becomes the leader to compare the rest with.
-                var player1 = this.mCachedPlayerDatas[0];
+                var localPlayerData = this.mCachedPlayerDatas[0];
                 var leaderData = this.mCachedPlayerDatas[1];
                 for (int i = 1; i < this.mCachedPlayerDatas.Length; i++)
                 {
@@ -209,7 +209,7 @@ public class PVPSingleGameFlowHandler : PVPBaseController
                         }
                     }
                 }
-                if (leaderData != null && gameCallback.IsLoseSoFarCompareWithLeader(player1, leaderData))
+                if (leaderData != null && gameCallback.IsLoseSoFarCompareWithLeader(localPlayerData, leaderData))
                 {
                     this.isMatchEnded = true;
                     this.isDeath = true;
@@ -325,20 +325,20 @@ public class PVPSingleGameFlowHandler : PVPBaseController
     {
         if (!this.isMatchEnded && !this.isReplayWaiting && gameCallback != null && winPlayerData != null)
         {
-            var isValidCheat = true;
+            var isCheat = true;
             // matchTime is stamped on the local data before the comparison, so the callback sees
             // the current match time.
             this.LocalPlayer.matchTime = this.MatchTime;
             if (gameCallback.IsValidOpponentWinResult(winPlayerData, this.mCachedPlayerDatas[0]))
             {
-                isValidCheat = false;
+                isCheat = false;
                 this.isMatchEnded = true;
                 this.isDeath = true;
                 this.MarkRoomPlayingState(false);
                 this.SendDefeatState();
                 this.DispatchGameFlowEvent(PvPGameFlowEvent.LoseGame);
             }
-            if (isValidCheat)
+            if (isCheat)
             {
                 if (winPlayer != null)
                 {
@@ -460,15 +460,15 @@ public class PVPSingleGameFlowHandler : PVPBaseController
     /// </summary>
     public override void CheckWaitingOpponentLoadGameTimeOut()
     {
-        var cLoadCount = this.GetLoadCompletedCount();
-        if(cLoadCount >= 2 || cLoadCount == this.mPvPGameConfig.maxPlayer)
+        var loadCompletedCount = this.GetLoadCompletedCount();
+        if(loadCompletedCount >= 2 || loadCompletedCount == this.mPvPGameConfig.maxPlayer)
         {
             this.isGameStarted = true;
             this.isMatchEnded = false;
             this.MarkRoomPlayingState(true);
             this.DispatchGameFlowEvent(PvPGameFlowEvent.StartGame);
             //Nếu chưa đủ người chơi load xong màn hình thì kick hết ra
-            if (cLoadCount < this.mPvPGameConfig.maxPlayer)
+            if (loadCompletedCount < this.mPvPGameConfig.maxPlayer)
             {
                 string masterId = string.Empty;
                 for (int i = 0; i < PhotonNetwork.playerList.Length; i++)
@@ -553,12 +553,12 @@ public class PVPSingleGameFlowHandler : PVPBaseController
     /// </summary>
     protected bool IsHigherAllOthers()
     {
-        var player1 = this.mCachedPlayerDatas[0];
+        var localPlayerData = this.mCachedPlayerDatas[0];
         for (int i = 0; i < this.mCachedPlayerDatas.Length; i++)
         {
             if (gameCallback != null && i != 0 && this.mCachedPlayerDatas[i] != null)
             {
-                if (gameCallback.IsFirstHigherSecondResult(this.mCachedPlayerDatas[i], player1))
+                if (gameCallback.IsFirstHigherSecondResult(this.mCachedPlayerDatas[i], localPlayerData))
                 {
                     return false;
                 }
@@ -593,8 +593,8 @@ public class PVPSingleGameFlowHandler : PVPBaseController
         {
             var p = PhotonNetwork.playerList[i];
             var cp = p.CustomProperties;
-            var isDeath = (int) TryGetValue(ref cp, "f", 0);
-            if (isDeath == 1)
+            var deathFlag = (int) TryGetValue(ref cp, "f", 0);
+            if (deathFlag == 1)
             {
                 death++;
             }
