@@ -780,7 +780,7 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
     /// </summary>
     protected PvPSyncDataCode ParseEventCode(ExitGames.Client.Photon.Hashtable props)
     {
-        byte eventcode = (byte)0;
+        byte eventcode = 0;
 
         if (props.ContainsKey("c"))
         {
@@ -984,7 +984,7 @@ public class PVPBaseController : MonoBehaviour, IPvPEventInterface
             int seconds = int.Parse(temp[2]);
             int timeToSeconds = minute * 60 + seconds;
 
-            if (temp[1].Equals("00") && int.Parse(temp[2]) <= 30)
+            if (temp[1].Equals("00") && seconds <= 30)
             {
                 gameCallback.OnCountDownEndingMatchTickEvent(timeToSeconds.ToString());
             }
